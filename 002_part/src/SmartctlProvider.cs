@@ -74,7 +74,7 @@ internal static class SmartctlProvider
                 // Only the two lowest smartctl exit-status bits mark a rejected
                 // command; the higher bits report device state.
                 var rejected = (exitCode & 0b11) != 0;
-                return new SelfTestStatus { DiskNumber = disk, State = rejected ? SelfTestState.Rejected : SelfTestState.Starting, Summary = rejected ? Clean(messages, error, "The device rejected the self-test request.") : Clean(messages, error, "Self-test command accepted. Refresh status to track progress.") };
+                return new SelfTestStatus { DiskNumber = disk, State = rejected ? SelfTestState.Unsupported : SelfTestState.Starting, Summary = rejected ? Clean(messages, error, "The device rejected the self-test request.") : Clean(messages, error, "Self-test command accepted. Refresh status to track progress.") };
             }
 
             if (TryPath(root, out var status, "ata_smart_data", "self_test", "status", "string"))
@@ -86,9 +86,9 @@ internal static class SmartctlProvider
                     remaining = parsed;
                 }
                 // Matching is done on substrings and the order decides the result: "progress"
-                // comes before "completed without error" and "aborted", and any other text counts
-                // as Rejected.
-                var state = text.Contains("progress", StringComparison.OrdinalIgnoreCase) ? SelfTestState.Running : text.Contains("completed without error", StringComparison.OrdinalIgnoreCase) ? SelfTestState.Completed : text.Contains("aborted", StringComparison.OrdinalIgnoreCase) ? SelfTestState.Aborted : SelfTestState.Rejected;
+                // comes before "completed without error" and "aborted", and any other text is a
+                // failure the test found.
+                var state = text.Contains("progress", StringComparison.OrdinalIgnoreCase) ? SelfTestState.Running : text.Contains("completed without error", StringComparison.OrdinalIgnoreCase) ? SelfTestState.Completed : text.Contains("aborted", StringComparison.OrdinalIgnoreCase) ? SelfTestState.Aborted : SelfTestState.Failed;
                 return new SelfTestStatus { DiskNumber = disk, State = state, PercentRemaining = remaining, Summary = text };
             }
 
@@ -100,7 +100,7 @@ internal static class SmartctlProvider
                 return new SelfTestStatus { DiskNumber = disk, State = state, Summary = currentOperation == 0 ? "No NVMe self-test is currently running." : "An NVMe device self-test is running." };
             }
 
-            return new SelfTestStatus { DiskNumber = disk, State = SelfTestState.Unknown, Summary = Clean(messages, error, "No self-test result was reported by this controller.") };
+            return new SelfTestStatus { DiskNumber = disk, State = SelfTestState.NotRun, Summary = Clean(messages, error, "No self-test result was reported by this controller.") };
         }
         catch (JsonException)
         {
@@ -149,7 +149,7 @@ internal static class SmartctlProvider
     private static SelfTestStatus Unsupported(int disk, string message) => new()
     {
         DiskNumber = disk,
-        State = SelfTestState.Failed,
+        State = SelfTestState.Unsupported,
         Summary = message
     };
 }

@@ -18,7 +18,7 @@ namespace MongooseDriveMonitor.Core.Services
 
             var origin = samples[0].Timestamp;
             double[] x = samples.Select(p => (p.Timestamp - origin).TotalDays).ToArray();
-            double[] y = samples.Select(p => p.WearPercent!.Value).ToArray();
+            double[] y = samples.Select(p => (double)p.WearPercent!.Value).ToArray();
             double xMean = x.Average(), yMean = y.Average();
             double denominator = x.Sum(value => Math.Pow(value - xMean, 2));
             if (denominator <= 0) return WithWrites(points, new EnduranceForecast());
