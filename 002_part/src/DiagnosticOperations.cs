@@ -9,6 +9,10 @@ using MongooseDriveMonitor.Core.Services;
 /// </summary>
 internal static class DiagnosticOperations
 {
+    private const string NotMatched = "The device could not be matched. It may have been removed or replaced.";
+
+    private static readonly IDiagnosticSessionPlatform Platform = new WindowsDiagnosticPlatform();
+
     /// <summary>
     /// A target or recovery value is the device as Base64 of its UTF-8 JSON; a missing or
     /// unreadable one throws.
@@ -21,16 +25,15 @@ internal static class DiagnosticOperations
 
     public static async Task<DiagnosticReadResult> RunAsync(DiagnosticDevice target, bool allowActivation, string outputPath)
     {
-        IDiagnosticSessionPlatform platform = new WindowsDiagnosticPlatform();
-        var device = await platform.ResolveAsync(target);
+        var device = await Platform.ResolveAsync(target);
         if (device is null)
         {
-            return Incomplete(target, "The device could not be matched. It may have been removed or replaced.");
+            return Incomplete(target, NotMatched);
         }
 
         if (device.IsEnabled)
         {
-            return await platform.ReadAsync(device);
+            return await Platform.ReadAsync(device);
         }
 
         if (!allowActivation)
@@ -44,54 +47,52 @@ internal static class DiagnosticOperations
         {
             Diagnostic = new DiagnosticReadResult { Device = device, Summary = "A diagnostic session is changing this device.", Recovery = Encode(device) }
         }));
-        await platform.PrepareProtectionAsync();
+        await Platform.PrepareProtectionAsync();
         try
         {
-            await platform.EnableAsync(device);
-            var active = await platform.ResolveAsync(device);
+            await Platform.EnableAsync(device);
+            var active = await Platform.ResolveAsync(device);
             if (active?.DiskNumber is null)
             {
                 return Incomplete(device, "The enabled device could not be matched to its disk; nothing was read.");
             }
 
-            return await platform.HoldOfflineAsync(active)
-                ? await platform.ReadAsync(active)
+            return await Platform.HoldOfflineAsync(active)
+                ? await Platform.ReadAsync(active)
                 : Incomplete(active, "The disk could not be held offline, so nothing was read to protect its data.");
         }
         finally
         {
             try
             {
-                await platform.DisableAsync(device);
+                await Platform.DisableAsync(device);
             }
             finally
             {
-                await platform.RestoreProtectionAsync();
+                await Platform.RestoreProtectionAsync();
             }
         }
     }
 
     public static async Task<DiagnosticReadResult> ReadOnlyAsync(DiagnosticDevice target)
     {
-        IDiagnosticSessionPlatform platform = new WindowsDiagnosticPlatform();
-        var device = await platform.ResolveAsync(target);
-        return device is null ? Incomplete(target, "The device could not be matched. It may have been removed or replaced.")
+        var device = await Platform.ResolveAsync(target);
+        return device is null ? Incomplete(target, NotMatched)
             : !device.IsEnabled ? Incomplete(device, "The device is disabled; it was left unchanged and not read.")
-            : await platform.ReadAsync(device);
+            : await Platform.ReadAsync(device);
     }
 
     public static async Task<DiagnosticReadResult> RecoverAsync(string recovery)
     {
-        IDiagnosticSessionPlatform platform = new WindowsDiagnosticPlatform();
         var expected = Decode(recovery);
-        var device = await platform.ResolveAsync(expected);
+        var device = await Platform.ResolveAsync(expected);
         var wasEnabled = device?.IsEnabled == true;
         if (wasEnabled)
         {
-            await platform.DisableAsync(device!);
+            await Platform.DisableAsync(device!);
         }
 
-        await platform.RestoreProtectionAsync();
+        await Platform.RestoreProtectionAsync();
         var state = device is null ? "The device was not found" : wasEnabled ? "The device was disabled again" : "The device was already disabled";
         return Incomplete(device ?? expected, state + " and the new-disk policy was restored.");
     }
