@@ -1,7 +1,8 @@
 # Stand-in for smartctl -j and the drives' self-tests, over the machine description (see
 # modules/CimCmdlets/Machine.ps1). Answers "-j -t short|long|abort DEVICE" and "-j -a DEVICE" for
 # \\.\PhysicalDriveN in smartctl's JSON. A started test runs a few seconds, then ends with
-# "completed without error" or the disk's selfTestFailure text.
+# "completed without error" or the disk's selfTestFailure text, which is also its last result
+# before any test is started.
 . $PSScriptRoot/modules/CimCmdlets/Machine.ps1
 
 $seconds = @{ short = 6; long = 30 }
@@ -47,8 +48,7 @@ $status = if ($left -gt 0) {
     [ordered]@{ value = 240 + $remaining / 10; string = "in progress, $remaining% remaining"; remaining_percent = $remaining }
 }
 elseif ($test.kind -eq 'abort') { [ordered]@{ value = 16; string = 'aborted by host' } }
-elseif ($test -and $disk.selfTestFailure) { [ordered]@{ value = 121; string = $disk.selfTestFailure } }
-elseif (-not $test -and $disk.lastSelfTest) { [ordered]@{ value = 121; string = $disk.lastSelfTest } }
+elseif ($disk.selfTestFailure) { [ordered]@{ value = 121; string = $disk.selfTestFailure } }
 else { [ordered]@{ value = 0; string = 'completed without error' } }
 $result.ata_smart_data = [ordered]@{ self_test = [ordered]@{ status = $status } }
 Complete 0

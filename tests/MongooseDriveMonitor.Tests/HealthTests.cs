@@ -41,7 +41,8 @@ public sealed class HealthTests
         Assert.Equal([true, false], drive.Volumes.Select(v => v.IsLowSpace));
         var temperature = drive.Metrics.Single(m => m.Name == "Temperature");
         Assert.Equal(("63 °C", HealthState.Attention), (temperature.Value, temperature.State));
-        Assert.Equal(("Not reported", HealthState.Unknown), (drive.Metrics.Single(m => m.Name == "Power-on hours").Value, drive.Metrics.Single(m => m.Name == "Power-on hours").State));
+        var hours = drive.Metrics.Single(m => m.Name == "Power-on hours");
+        Assert.Equal(("Not reported", HealthState.Unknown), (hours.Value, hours.State));
     }
 
     [Theory]
