@@ -67,7 +67,7 @@ internal static class SmartctlProvider
             // A JsonException from empty or non-JSON output is turned into a Failed status below.
             using var document = JsonDocument.Parse(output);
             var root = document.RootElement;
-            var messages = root.TryGetProperty("messages", out var values) ? string.Join(" ", values.EnumerateArray().Select(item => item.TryGetProperty("string", out var text) ? text.GetString() : null).Where(value => !string.IsNullOrWhiteSpace(value))) : "";
+            var messages = TryPath(root, out var values, "smartctl", "messages") ? string.Join(" ", values.EnumerateArray().Select(item => item.TryGetProperty("string", out var text) ? text.GetString() : null).Where(value => !string.IsNullOrWhiteSpace(value))) : "";
 
             if (starting)
             {

@@ -40,6 +40,7 @@ public sealed class HelperTests
         Assert.Equal((disk, started), (start.DiskNumber, start.State));
         Assert.Equal(status, poll.State);
         if (disk == 0 && kind == "short") Assert.InRange(poll.PercentRemaining!.Value, 10, 90);
+        if (disk == 7) Assert.Contains("No such device", start.Summary);
     }
 
     [Theory]
