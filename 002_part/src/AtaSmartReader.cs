@@ -43,8 +43,7 @@ if ($data.Count -eq 1) { $result.VendorSpecific = [Convert]::ToBase64String([byt
 if ($status.Count -eq 1) { $result.PredictFailure = [bool]$status[0].PredictFailure }
 $result | ConvertTo-Json -Compress
 """;
-        var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
-        using var process = new Process { StartInfo = new ProcessStartInfo("powershell.exe", "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true, StandardOutputEncoding = System.Text.Encoding.UTF8 } };
+        using var process = new Process { StartInfo = WindowsDiagnosticPlatform.PowerShell(script) };
         SmartDataRow? row = null;
         try
         {
