@@ -77,7 +77,7 @@ for ($i=0; $i -lt 30; $i++) { $o=2+$i*12; if ($o+1 -ge $data.Count) { break }; $
             // exit.
             var outputTask = process.StandardOutput.ReadToEndAsync();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            // On a timeout the cancellation is caught below and the process is left running.
+            // On a timeout the cancellation is caught below and the process tree is killed.
             await process.WaitForExitAsync(timeout.Token);
             if (process.ExitCode != 0)
             {
@@ -88,7 +88,13 @@ for ($i=0; $i -lt 30; $i++) { $o=2+$i*12; if ($o+1 -ge $data.Count) { break }; $
             // Duplicate ids keep their first value. Casting to byte truncates values above 255.
             return rows.GroupBy(row => row.Id).ToDictionary(group => (byte)group.Key, group => (byte)group.First().Value);
         }
-        catch (Exception ex) when (ex is JsonException or OperationCanceledException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        catch (OperationCanceledException)
+        {
+            // A kill failure is ignored because empty thresholds are returned anyway.
+            try { process.Kill(true); } catch { }
+            return [];
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
             return [];
         }

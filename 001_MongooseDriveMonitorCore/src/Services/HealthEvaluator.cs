@@ -116,9 +116,9 @@ public sealed class HealthEvaluator
             reasons.Add(TextCatalog.Format("{0}: {1:N0}", TextCatalog.Get(attribute.Name), attribute.RawValue));
         }
 
-        // This is evaluated before the self-test rule and counts a failed self-test itself.
-        // Without that, a drive whose only signal is a failed self-test would be reset to Unknown
-        // below.
+        // This is evaluated before the self-test rule and counts a failed self-test and a maximum
+        // latency above 10 seconds themselves. Without that, a drive whose only signal is one of
+        // them would be reset to Unknown below.
         bool knowledgeableStatus = !(string.IsNullOrWhiteSpace(smartStatus) || smartStatus.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) ||
             drive.TemperatureCelsius is not null ||
             drive.WearPercent is not null ||
@@ -128,6 +128,7 @@ public sealed class HealthEvaluator
             drive.SmartPredictsFailure is not null ||
             drive.SmartAttributes.Count > 0 ||
             drive.NvmeCriticalWarning is not null ||
+            drive.ReadLatencyMaxMs > 10_000 || drive.WriteLatencyMaxMs > 10_000 ||
             drive.SelfTest.State == SelfTestState.Failed;
 
         if (drive.SelfTest.State == SelfTestState.Failed)
