@@ -1,4 +1,4 @@
-#:project ../001_MongooseDriveMonitorCore/MongooseDriveMonitor.Core.csproj
+#:project ../src/MongooseDriveMonitor.Core/MongooseDriveMonitor.Core.csproj
 #:property PublishAot=false
 // Evaluates two drives and prints the text report (serials hidden) and each drive's next steps.
 using MongooseDriveMonitor.Core.Models;
