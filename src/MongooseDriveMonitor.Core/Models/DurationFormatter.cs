@@ -10,7 +10,7 @@ public static class DurationFormatter
     public static string FormatHours(ulong hours)
     {
         // Caps the input below TimeSpan's range so very large counters cannot overflow FromHours.
-        var duration = TimeSpan.FromHours((double)Math.Min(hours, (ulong)(TimeSpan.MaxValue.TotalHours - 1d)));
+        var duration = TimeSpan.FromHours(Math.Min(hours, (ulong)(TimeSpan.MaxValue.TotalHours - 1d)));
 
         // Years use 365-day years with one decimal; 8760 hours gives "1.0 years".
         if (duration.TotalDays >= 365d)

@@ -119,7 +119,7 @@ public sealed class HealthEvaluator
         // This is evaluated before the self-test rule and counts a failed self-test and a maximum
         // latency above 10 seconds themselves. Without that, a drive whose only signal is one of
         // them would be reset to Unknown below.
-        bool knowledgeableStatus = !(string.IsNullOrWhiteSpace(smartStatus) || smartStatus.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) ||
+        bool hasTelemetry = !(string.IsNullOrWhiteSpace(smartStatus) || smartStatus.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) ||
             drive.TemperatureCelsius is not null ||
             drive.WearPercent is not null ||
             drive.ReadErrorsUncorrected is not null ||
@@ -139,7 +139,7 @@ public sealed class HealthEvaluator
         }
 
         // With no telemetry at all, Unknown and a score of 0 override anything set above.
-        if (!knowledgeableStatus)
+        if (!hasTelemetry)
         {
             state = HealthState.Unknown;
             score = 0;

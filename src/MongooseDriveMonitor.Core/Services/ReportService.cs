@@ -33,7 +33,7 @@ public sealed class ReportService
             builder.AppendLine($"Temperature: {drive.TemperatureDisplay} | Life remaining: {drive.LifeRemainingDisplay}");
             // The serial is masked here, and the final redaction pass below removes it again
             // anywhere else it may appear.
-            builder.AppendLine($"Serial: {(includeIdentifiers ? drive.SerialNumber : "[hidden]")} | Firmware: {drive.FirmwareVersion}");
+            builder.AppendLine($"Serial: {(includeIdentifiers ? drive.SerialNumber : ReportPrivacy.Hidden)} | Firmware: {drive.FirmwareVersion}");
             builder.AppendLine($"Power-on time: {drive.PowerOnDisplay}");
             builder.AppendLine($"Host writes: {(drive.HostWritesBytes.HasValue ? ByteFormatter.Format(drive.HostWritesBytes.Value) : "Not reported")}");
             builder.AppendLine($"Endurance forecast: {drive.EnduranceForecast.Summary}");

@@ -21,10 +21,9 @@ public static class TextCatalog
     {
         // A missing embedded resource yields an empty catalog, so all text stays English.
         using var stream = typeof(TextCatalog).Assembly.GetManifestResourceStream("MongooseDriveMonitor.Core.Localization.fr-CA.json");
-        var values = stream is null
+        return stream is null
             ? new Dictionary<string, string>()
             : JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? new();
-        return values;
     }
 
     /// <summary>Returns the active string. Missing keys intentionally fall back to English.</summary>

@@ -102,7 +102,7 @@ public sealed class VisualReportService
     {
         // Invariant culture keeps the decimal point a period, since SVG coordinates break under
         // cultures that use a comma.
-        string N(double number) => number.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+        string N(double number) => number.ToString("0.###", CultureInfo.InvariantCulture);
         // Points are sorted here because the path and axis labels assume ascending time; the
         // caller's order is not relied on.
         HistoryPoint[] points = history.OrderBy(p => p.Timestamp).ToArray();
@@ -141,8 +141,8 @@ public sealed class VisualReportService
         var svg = new StringBuilder("<figure><figcaption>").Append(safe)
             .Append("</figcaption><svg viewBox=\"0 0 550 200\" role=\"img\" aria-label=\"").Append(safe)
             .Append("\"><path d=\"M40 25V160H535\" fill=\"none\" stroke=\"#b4c2cc\"/>");
-        if (warning is { } value2)
-            svg.Append("<path d=\"M40 ").Append(N(160 - ((value2 - low) / (high - low)) * 130)).Append("H535\" stroke=\"#aa6d00\" stroke-dasharray=\"5 4\"/>");
+        if (warning is { } warningValue)
+            svg.Append("<path d=\"M40 ").Append(N(160 - ((warningValue - low) / (high - low)) * 130)).Append("H535\" stroke=\"#aa6d00\" stroke-dasharray=\"5 4\"/>");
         svg.Append("<path d=\"").Append(path)
             .Append("\" fill=\"none\" stroke=\"#168b61\" stroke-width=\"2\"/>");
         // A lone sample yields only a move command and draws nothing visible, so a dot marks it
