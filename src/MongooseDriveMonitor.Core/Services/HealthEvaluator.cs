@@ -174,41 +174,41 @@ public sealed class HealthEvaluator
         var alerts = new List<AppAlert>();
         foreach (var drive in drives)
         {
-        if (drive.HealthState is HealthState.Attention or HealthState.Critical)
-        {
-            alerts.Add(new AppAlert
+            if (drive.HealthState is HealthState.Attention or HealthState.Critical)
             {
-                Id = $"{drive.Id}:health:{drive.HealthState}",
-                DriveId = drive.Id,
-                DriveModel = drive.Model,
-                State = drive.HealthState,
-                Title = drive.HealthState == HealthState.Critical ? "Immediate attention recommended" : "Drive needs attention",
-                Message = drive.HealthSummary,
-                RecommendedAction = RecommendAction(drive, settings)
-            });
-        }
+                alerts.Add(new AppAlert
+                {
+                    Id = $"{drive.Id}:health:{drive.HealthState}",
+                    DriveId = drive.Id,
+                    DriveModel = drive.Model,
+                    State = drive.HealthState,
+                    Title = drive.HealthState == HealthState.Critical ? "Immediate attention recommended" : "Drive needs attention",
+                    Message = drive.HealthSummary,
+                    RecommendedAction = RecommendAction(drive, settings)
+                });
+            }
 
-        // Low space is re-checked against the current threshold, independent of the hardware
-        // health state.
-        foreach (var volume in drive.Volumes.Where(volume => IsLowSpace(volume, settings.LowSpaceWarningPercent)))
-        {
-            volume.IsLowSpace = true;
-            // A volume without a drive letter falls back to its label. Two volumes sharing a label
-            // would get the same alert Id.
-            var name = string.IsNullOrWhiteSpace(volume.DriveLetter) ? volume.Label : volume.DriveLetter;
-            alerts.Add(new AppAlert
+            // Low space is re-checked against the current threshold, independent of the hardware
+            // health state.
+            foreach (var volume in drive.Volumes.Where(volume => IsLowSpace(volume, settings.LowSpaceWarningPercent)))
             {
-                Id = drive.Id + ":volume:" + name + ":space",
-                DriveId = drive.Id,
-                DriveModel = drive.Model,
-                State = HealthState.Attention,
-                Kind = "Capacity",
-                RecommendedAction = "Review large files and move or remove files you no longer need. Low free space is separate from hardware health.",
-                Metric = "FreeSpace",
-                Title = $"{name} is running low on space",
-                Message = $"{volume.DisplayName} has {volume.FreeSpaceDisplay}. Free space is below the configured {settings.LowSpaceWarningPercent}% warning threshold."
-            });
-        }
+                volume.IsLowSpace = true;
+                // A volume without a drive letter falls back to its label. Two volumes sharing a label
+                // would get the same alert Id.
+                var name = string.IsNullOrWhiteSpace(volume.DriveLetter) ? volume.Label : volume.DriveLetter;
+                alerts.Add(new AppAlert
+                {
+                    Id = drive.Id + ":volume:" + name + ":space",
+                    DriveId = drive.Id,
+                    DriveModel = drive.Model,
+                    State = HealthState.Attention,
+                    Kind = "Capacity",
+                    RecommendedAction = "Review large files and move or remove files you no longer need. Low free space is separate from hardware health.",
+                    Metric = "FreeSpace",
+                    Title = $"{name} is running low on space",
+                    Message = $"{volume.DisplayName} has {volume.FreeSpaceDisplay}. Free space is below the configured {settings.LowSpaceWarningPercent}% warning threshold."
+                });
+            }
         }
         return alerts;
     }
