@@ -62,10 +62,7 @@ $values = @()
 for ($i=0; $i -lt 30; $i++) { $o=2+$i*12; if ($o+1 -ge $data.Count) { break }; $id=[int]$data[$o]; if ($id -gt 0 -and $id -lt 255) { $values += [ordered]@{ Id=$id; Value=[int]$data[$o+1] } } }
 @($values) | ConvertTo-Json -Compress
 """;
-        // EncodedCommand expects Base64 of UTF-16LE text, which avoids any quoting of the script
-        // on the command line.
-        var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));
-        using var process = new Process { StartInfo = new ProcessStartInfo("powershell.exe", "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true, StandardOutputEncoding = System.Text.Encoding.UTF8 } };
+        using var process = new Process { StartInfo = WindowsDiagnosticPlatform.PowerShell(script) };
         try
         {
             if (!process.Start())
